@@ -1,0 +1,210 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using MelmeVel.Authentication.Data;
+using MelmeVel.Games;
+using MelmeVel.Handlers.Tera.Data;
+using MelmeVel.Processes;
+using Newtonsoft.Json;
+
+namespace 쏻
+{
+    class SnailPatcher : 쏅
+    {
+        private const string VERSION_FILE_NAME = "version_czl";
+
+        private const string LANG_DEFAULT = "RUS";
+
+        private bool loopbacked;
+
+        private 쏮 proxy;
+
+        public string AccountName { get; private set; }
+
+        public string Password { get; private set; }
+
+        public string Ticket { get; private set; }
+
+        public bool IsSignedIn { get; private set; }
+
+        #region Authentication Client
+        public override string 쏻(Game game, string arg)
+        {
+            if (!global::쏻.쏻.쏿().Folders.TryGetValue(game.Ident, out string targetFolder))
+            {
+                throw new ArgumentException(string.Format(a.ac.쐌(), game.Ident));
+            }
+            string langFileName = GetLangFileName(global::쏻.쏻.쏿().GameLanguage, game);
+            string sourceLangFile = Path.Combine(targetFolder, string.Format(a.ac.쏈(), langFileName));
+            if (!File.Exists(sourceLangFile))
+            {
+                Trace.TraceWarning(string.Format(a.ac.쏢(), langFileName, a.ac.쏛()));
+                langFileName = a.ac.쏛();
+                sourceLangFile = Path.Combine(targetFolder, string.Format(a.ac.쏈(), langFileName));
+            }
+            if (!File.Exists(sourceLangFile))
+            {
+                Trace.TraceWarning(string.Format(a.ac.쎸(), langFileName));
+            }
+            else
+            {
+                string destiLangFile = Path.Combine(targetFolder, string.Format(a.ac.쏽(), a.ac.쏛()));
+                string fileName = Path.GetFileName(sourceLangFile);
+                Trace.TraceInformation(string.Format(a.ac.쏭(), fileName));
+                File.Copy(sourceLangFile, destiLangFile, true);
+            }
+            arg = arg.Replace(a.ac.쏇(), a.ac.쏛());
+            return arg;
+        }
+
+        private string GetLangFileName(string active, Game game)
+        {
+            if (game.LangMap.TryGetValue(active, out string value))
+            {
+                return value;
+            }
+            else if (game.LangMap.Values.Count > 0)
+            {
+                value = game.LangMap.Values.First();
+                Trace.TraceWarning(
+                    a.ac.쏑() + active + a.ac.쎧() + value + a.ac.쏋()
+                );
+                return value;
+            }
+            else
+            {
+                value = a.ac.쏚();
+                Trace.TraceWarning(
+                    a.ac.쏑() + active + a.ac.쏰() + value + a.ac.쏋()
+                );
+                return value;
+            }
+        }
+
+        public override void 쏻(Game game, System.Diagnostics.Process process)
+        {
+            if (!IsSignedIn)
+            {
+                throw new InvalidOperationException(a.ac.쏪());
+            }
+            if (!this.loopbacked)
+            {
+                this.loopbacked = true;
+                Task.Run(() =>
+                {
+                    try
+                    {
+                        this.proxy = new SnailPatcherProxy(game, this);
+                        this.proxy.쏻();
+                    }
+                    catch (Exception exception)
+                    {
+                        Trace.TraceError(a.ac.쏩쏲(), new object[]
+                        {
+                            exception
+                        });
+                    }
+                    this.loopbacked = false;
+                });
+            }
+        }
+
+        public override void 쏩(Game game, System.Diagnostics.Process process)
+        {
+        }
+
+        public override bool 쏻(Game game)
+        {
+            // check if patchlist available
+            if (string.IsNullOrWhiteSpace(game.PatchList))
+            {
+                return false;
+            }
+            // check if game folder mapped
+            if (!global::쏻.쏻.쏿().Folders.TryGetValue(game.Ident, out string installFolder))
+            {
+                return false;
+            }
+            // reads local version
+            int localVersion = 0;
+            string localVersionFile = Path.Combine(installFolder, a.ac.쎩());
+            if (File.Exists(localVersionFile))
+            {
+                int.TryParse(File.ReadAllText(localVersionFile), out localVersion);
+            }
+            // launches patching client
+            var patchingClient = new 쏠(game.Ident, game.Name, game.PatchList, installFolder, localVersion);
+            if (!patchingClient.쏮())
+            {
+                return false;
+            }
+            Task.Run(() => RunPatcherInternal(patchingClient, localVersionFile));
+            return true;
+        }
+
+        private async Task RunPatcherInternal(쏠 patchingClient, string localVersionFile)
+        {
+            global::쏻.쏻.쎱().쏻((AppProcess)patchingClient);
+            await patchingClient.쎚();
+            File.WriteAllText(localVersionFile, patchingClient.쏓().ToString());
+        }
+
+        public override async Task<SignInResponse> 쏻(string login, string accountName, string password)
+        {
+            SignInResponse signInResponse = await global::쏻.쏻.쎰().쏻(login, accountName, password);
+            if (signInResponse.Success)
+            {
+                IsSignedIn = true;
+                AccountName = accountName;
+                Password = password;
+                Ticket = signInResponse.Ticket;
+            }
+            else
+            {
+                IsSignedIn = false;
+                AccountName = null;
+                Password = null;
+                Ticket = null;
+            }
+            return signInResponse;
+        }
+
+        public async Task<SignUpResponse> SignUp(string uid, string pwd, string dev, string ticket)
+        {
+            SignUpResponse signUpResponse = await global::쏻.쏻.쎰().쏻(uid, pwd, dev, ticket);
+            return signUpResponse;
+        }
+
+        public ServerListResponse GetServerList(string proxyUrl, string accountName, string password)
+        {
+            using (WebClient webClient = new WebClient
+            {
+                Encoding = Encoding.UTF8
+            })
+            {
+                string value = JsonConvert.SerializeObject(new SignInRequest(accountName, password));
+                string serverListJson = webClient.UploadString(proxyUrl, value);
+                ServerListResponse serverListResponse = JsonConvert.DeserializeObject<ServerListResponse>(serverListJson);
+                return serverListResponse;
+            }
+        }
+
+        public async Task<ServerListResponse> GetServerListAsync(string proxyUrl, string accountName, string password)
+        {
+            using (WebClient webClient = new WebClient {
+                Encoding = Encoding.UTF8
+            })
+            {
+                string value = JsonConvert.SerializeObject(new SignInRequest(accountName, password));
+                string input = await webClient.UploadStringTaskAsync(proxyUrl, value);
+                ServerListResponse output = JsonConvert.DeserializeObject<ServerListResponse>(input);
+                return output;
+            }
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,321 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using MelmeVel.Games;
+using MelmeVel.Handlers.Tera.Data;
+
+namespace 쏻
+{
+    class SnailPatcherProxy : 쏮
+    {
+        private readonly Game m_game;
+
+        private readonly SnailPatcher m_patcher;
+
+        public SnailPatcherProxy(Game game, SnailPatcher patcher) : base(a.ac.쏣(), a.ac.쎘())
+        {
+            m_game = game;
+            m_patcher = patcher;
+        }
+
+        private bool Send(IntPtr hwnd, 쏒 message, byte[] value)
+        {
+            return base.쏻(hwnd, (int)message, value);
+        }
+
+        protected override void 쏻(IntPtr hwnd, NativeMethods.CopyDataStruct s)
+        {
+            쏒 wParam = (쏒)s.dwData.ToInt32();
+            switch (wParam)
+            {
+                case 쏒.쏻:
+                    {
+                        if (!m_patcher.IsSignedIn)
+                        {
+                            throw new InvalidOperationException(a.ac.쎢());
+                        }
+                        string accountName = m_patcher.AccountName;
+                        byte[] bytes = Encoding.Unicode.GetBytes(accountName);
+                        Send(hwnd, 쏒.쏩, bytes);
+                        break;
+                    }
+                case 쏒.쎒:
+                    {
+                        if (!m_patcher.IsSignedIn)
+                        {
+                            throw new InvalidOperationException(a.ac.쎢());
+                        }
+                        string ticket = m_patcher.Ticket;
+                        byte[] bytes2 = Encoding.ASCII.GetBytes(ticket);
+                        Send(hwnd, 쏒.쏿, bytes2);
+                        break;
+                    }
+                case 쏒.쎰:
+                    {
+                        if (!m_patcher.IsSignedIn)
+                        {
+                            throw new InvalidOperationException(a.ac.쎢());
+                        }
+                        NativeMethods.ReplyMessage(1u);
+                        if (!m_game.Vars.TryGetValue(a.ac.쏺(), out string value))
+                        {
+                            throw new InvalidOperationException(a.ac.쎭());
+                        }
+                        ServerListResponse serverList = m_patcher.GetServerList(value, m_patcher.AccountName, m_patcher.Password);
+                        byte[] serverListBytes = GetServerListBytes(serverList);
+                        Send(hwnd, 쏒.쎴, serverListBytes);
+                        break;
+                    }
+                default:
+                    NativeMethods.ReplyMessage(1u);
+                    break;
+            }
+        }
+
+        private static string TransformString(string m, int min, int max)
+        {
+            if (max < min)
+            {
+                throw new ArgumentException(a.ac.쏼());
+            }
+            if (m.Length < min)
+            {
+                int left = (min - m.Length) / 2;
+                int right = min - m.Length - left;
+                m = string.Concat(a.ac.쏿().PadLeft(left, ' '), m, a.ac.쏿().PadRight(right, ' '));
+            }
+            else if (m.Length > max)
+            {
+                m = m.Substring(0, max);
+            }
+            return m;
+        }
+
+        private static string ToCharCodes(string m, int min, int max)
+        {
+            m = TransformString(m, min, max);
+            StringBuilder stringBuilder = new StringBuilder();
+            for (int i = 0; i < m.Length; i++)
+            {
+                stringBuilder.AppendFormat(a.ac.쏩쏻(), (int)m[i]);
+            }
+            return stringBuilder.ToString();
+        }
+
+        private static string ToWhichState(string m)
+        {
+            if (m == a.ac.쏩쏩() || m == a.ac.쏩쎒() || m == a.ac.쏩쏿() || m == a.ac.쏩쎰())
+            {
+                return a.ac.쏩쎴();
+            }
+            if (m == a.ac.쏩쐉() || m == a.ac.쏩쎹() || m == a.ac.쏩쎕())
+            {
+                return a.ac.쏩쎱();
+            }
+            if (m == a.ac.쏩쏕() || m == a.ac.쏩쎶() || m == a.ac.쏩쏅() || m == a.ac.쏩쏒())
+            {
+                return a.ac.쏩쏓();
+            }
+            return a.ac.쏩쎺();
+        }
+
+        private byte[] GetServerListBytes(ServerListResponse m)
+        {
+            if (m?.Servers == null)
+            {
+                return new byte[0];
+            }
+            using (MemoryStream memoryStream = new MemoryStream())
+            {
+                using (BinaryWriter binaryWriter = new BinaryWriter(memoryStream))
+                {
+                    foreach (ServerInfo server in m.Servers.OrderByDescending((ServerInfo q) => q.ServerId))
+                    {
+                        string text = TransformString(server.Name, 2, 8);
+                        string title = string.Format(a.ac.쏩쏮(), ToCharCodes(server.Name, 2, 8), server.CharacterCount);
+                        string text2 = TransformString(server.Category, 3, 3);
+                        string s = string.Format(a.ac.쏩쎚(), ToWhichState(server.Open), ToCharCodes(server.Open, 5, 8));
+                        string s2 = string.Format(a.ac.쏩쎚(), ToWhichState(server.Crowdness), ToCharCodes(server.Crowdness, 7, 7));
+                        byte[] bytes = Encoding.Unicode.GetBytes(text);
+                        byte[] bytes2 = Encoding.Unicode.GetBytes(title);
+                        byte[] bytes3 = Encoding.Unicode.GetBytes(text2);
+                        byte[] bytes4 = Encoding.Unicode.GetBytes(s);
+                        byte[] bytes5 = Encoding.Unicode.GetBytes(s2);
+                        int num = 40 + bytes.Length + bytes2.Length + bytes4.Length + bytes5.Length;
+                        binaryWriter.Write((byte)10);
+                        binaryWriter.Write((byte)num);
+                        binaryWriter.Write((ushort)3331);
+                        binaryWriter.Write(server.ServerId);
+                        binaryWriter.Write((byte)18);
+                        binaryWriter.Write((byte)bytes.Length);
+                        binaryWriter.Write(bytes);
+                        binaryWriter.Write((byte)26);
+                        binaryWriter.Write((byte)bytes3.Length);
+                        binaryWriter.Write(bytes3);
+                        binaryWriter.Write((byte)34);
+                        binaryWriter.Write((byte)bytes2.Length);
+                        binaryWriter.Write(bytes2);
+                        binaryWriter.Write((byte)42);
+                        binaryWriter.Write((byte)bytes4.Length);
+                        binaryWriter.Write((byte)1);
+                        binaryWriter.Write(bytes4);
+                        binaryWriter.Write((byte)50);
+                        binaryWriter.Write((byte)bytes5.Length);
+                        binaryWriter.Write((byte)1);
+                        binaryWriter.Write(bytes5);
+                        binaryWriter.Write((byte)61);
+                        binaryWriter.Write(server.GetIntIpAddress());
+                        binaryWriter.Write((byte)69);
+                        binaryWriter.Write(server.Port);
+                        binaryWriter.Write(333);
+                        binaryWriter.Write((ushort)20992);
+                        binaryWriter.Write((byte)0);
+                    }
+                    binaryWriter.Write((byte)21);
+                    binaryWriter.Write(m.LastServerId);
+                    binaryWriter.Write((byte)29);
+                    binaryWriter.Write(0u);
+                }
+                byte[] result = memoryStream.ToArray();
+                return result;
+            }
+        }
+    }
+
+    static class NativeMethods
+    {
+        public const int WM_COPYDATA = 74;
+
+        public const int CUSTOM_MESSAGE = 1410;
+
+        [DllImport("user32.dll", EntryPoint = "RegisterClassW", SetLastError = true)]
+        public static extern ushort RegisterClass([In] ref WndClass p0);
+
+        [DllImport("user32.dll", EntryPoint = "CreateWindowExW", SetLastError = true)]
+        public static extern IntPtr CreateWindowEx(uint p0, [MarshalAs(UnmanagedType.LPWStr)] string p1, [MarshalAs(UnmanagedType.LPWStr)] string p2, uint p3, int p4, int p5, int p6, int p7, IntPtr p8, IntPtr p9, IntPtr p10, IntPtr p11);
+
+        [DllImport("user32.dll", EntryPoint = "DefWindowProcW", SetLastError = true)]
+        public static extern IntPtr DefWindowProc(IntPtr p0, uint p1, IntPtr p2, IntPtr p3);
+
+        [DllImport("user32.dll", EntryPoint = "DestroyWindow", SetLastError = true)]
+        public static extern bool DestroyWindow(IntPtr p0);
+
+        [DllImport("user32.dll", EntryPoint = "FindWindow")]
+        public static extern IntPtr FindWindow(string p0, string p1);
+
+        [DllImport("user32.dll", EntryPoint = "FindWindowEx")]
+        public static extern IntPtr FindWindowEx(IntPtr p0, IntPtr p1, string p2, string p3);
+
+        [DllImport("user32.dll", EntryPoint = "IsWindow")]
+        public static extern bool IsWindow(IntPtr p0);
+
+        [DllImport("user32.dll", EntryPoint = "GetClassName")]
+        public static extern int GetClassName(IntPtr p0, StringBuilder p1, int p2);
+
+        [DllImport("user32.dll", EntryPoint = "GetWindowText", CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern int GetWindowText(IntPtr p0, StringBuilder p1, int p2);
+
+        [DllImport("user32.dll", EntryPoint = "GetWindowTextLength", CharSet = CharSet.Auto, SetLastError = true)]
+        public static extern int GetWindowTextLength(IntPtr p0);
+
+        [DllImport("user32.dll", EntryPoint = "SendMessage")]
+        public static extern int SendMessage(IntPtr p0, uint p1, IntPtr p2, IntPtr p3);
+
+        [DllImport("user32.dll", EntryPoint = "GetMessage")]
+        public static extern int GetMessage(ref Msg p0, IntPtr p1, uint p2, uint p3);
+
+        [DllImport("user32.dll", EntryPoint = "TranslateMessage")]
+        public static extern bool TranslateMessage([In] ref Msg p0);
+
+        [DllImport("user32.dll", EntryPoint = "DispatchMessage")]
+        public static extern uint DispatchMessage([In] ref Msg p0);
+
+        [DllImport("user32.dll", EntryPoint = "ReplyMessage")]
+        public static extern bool ReplyMessage(uint p0);
+
+        [DllImport("user32.dll", EntryPoint = "SetTimer")]
+        public static extern UIntPtr SetTimer(IntPtr p0, UIntPtr p1, uint p2, IntPtr p3);
+
+        public static IList<쎺> FindWindows(string windowName)
+        {
+            List<쎺> list = new List<쎺>();
+            IntPtr handle = IntPtr.Zero;
+            do
+            {
+                if ((handle = FindWindowEx(IntPtr.Zero, handle, null, windowName)) != IntPtr.Zero)
+                {
+                    쎺 item = new 쎺();
+                    item.쏻(handle);
+                    item.쏩(windowName);
+                    StringBuilder stringBuilder = new StringBuilder(255);
+                    GetClassName(handle, stringBuilder, stringBuilder.Capacity);
+                    item.쏻(stringBuilder.ToString());
+                    list.Add(item);
+                }
+            } while (handle != IntPtr.Zero);
+            return list;
+        }
+
+        public struct Msg
+        {
+            public IntPtr hwnd;
+
+            public uint message;
+
+            public IntPtr wParam;
+
+            public IntPtr lParam;
+
+            public uint time;
+
+            public Point pt;
+        }
+
+        public delegate IntPtr WndProc(IntPtr p0, uint p1, IntPtr p2, IntPtr p3);
+
+        public struct CopyDataStruct
+        {
+            public IntPtr dwData;
+
+            public int cbData;
+
+            public IntPtr lpData;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        public struct WndClass
+        {
+            public uint style;
+
+            public IntPtr lpfnWndProc;
+
+            public int cbClsExtra;
+
+            public int cbWndExtra;
+
+            public IntPtr hInstance;
+
+            public IntPtr hIcon;
+
+            public IntPtr hCursor;
+
+            public IntPtr hbrBackground;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string lpszMenuName;
+
+            [MarshalAs(UnmanagedType.LPWStr)]
+            public string lpszClassName;
+        }
+
+        public struct Point
+        {
+            public uint x;
+
+            public uint y;
+        }
+    }
+}
