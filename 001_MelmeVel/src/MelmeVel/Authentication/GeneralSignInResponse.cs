@@ -1,0 +1,5 @@
+namespace MelmeVel.Authentication {
+    public class GeneralSignInResponse {
+        public bool Success { get; set; }
+    }
+}
