@@ -24,7 +24,7 @@ namespace Patcher
                 _autoPatchStart = true;
             }
 
-            Settings.Default.Load();
+            Settings.Default.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.xml"));
         }
 
         #region Form
