@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading.Tasks;
+using MelmeVel;
 using MelmeVel.Authentication.Data;
 using MelmeVel.Games;
 using MelmeVel.Handlers.Tera.Data;
@@ -34,11 +35,11 @@ namespace 쏻
         #region Authentication Client
         public override string 쏻(Game game, string arg)
         {
-            if (!global::쏻.쏻.쏿().Folders.TryGetValue(game.Ident, out string targetFolder))
+            if (!Globals.CzSettings.Folders.TryGetValue(game.Ident, out string targetFolder))
             {
                 throw new ArgumentException(string.Format(a.ac.쐌(), game.Ident));
             }
-            string langFileName = GetLangFileName(global::쏻.쏻.쏿().GameLanguage, game);
+            string langFileName = GetLangFileName(Globals.CzSettings.GameLanguage, game);
             string sourceLangFile = Path.Combine(targetFolder, string.Format(a.ac.쏈(), langFileName));
             if (!File.Exists(sourceLangFile))
             {
@@ -125,7 +126,7 @@ namespace 쏻
                 return false;
             }
             // check if game folder mapped
-            if (!global::쏻.쏻.쏿().Folders.TryGetValue(game.Ident, out string installFolder))
+            if (!Globals.CzSettings.Folders.TryGetValue(game.Ident, out string installFolder))
             {
                 return false;
             }
@@ -148,14 +149,14 @@ namespace 쏻
 
         private async Task RunPatcherInternal(쏠 patchingClient, string localVersionFile)
         {
-            global::쏻.쏻.쎱().쏻((AppProcess)patchingClient);
+            Globals.CzBridge.Register((AppProcess)patchingClient);
             await patchingClient.쎚();
             File.WriteAllText(localVersionFile, patchingClient.쏓().ToString());
         }
 
         public override async Task<SignInResponse> 쏻(string login, string accountName, string password)
         {
-            SignInResponse signInResponse = await global::쏻.쏻.쎰().쏻(login, accountName, password);
+            SignInResponse signInResponse = await Globals.CheaterZeroMethods.SignIn(login, accountName, password);
             if (signInResponse.Success)
             {
                 IsSignedIn = true;
@@ -175,7 +176,7 @@ namespace 쏻
 
         public async Task<SignUpResponse> SignUp(string uid, string pwd, string dev, string ticket)
         {
-            SignUpResponse signUpResponse = await global::쏻.쏻.쎰().쏻(uid, pwd, dev, ticket);
+            SignUpResponse signUpResponse = await Globals.CheaterZeroMethods.SignUp(uid, pwd, dev, ticket);
             return signUpResponse;
         }
 

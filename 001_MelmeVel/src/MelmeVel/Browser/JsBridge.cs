@@ -1,5 +1,12 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+using MelmeVel.Authentication.Data;
 using MelmeVel.Games;
 using MelmeVel.Processes;
+using Newtonsoft.Json;
+using 쏻;
 
 namespace MelmeVel.Browser {
     /// <summary>
@@ -7,6 +14,8 @@ namespace MelmeVel.Browser {
     /// page's calls.
     /// </summary>
     public class JsBridge {
+        private readonly SnailPatcher handler = new SnailPatcher();
+
         public JsBridge(FrmMain form) {
         }
 
@@ -24,6 +33,62 @@ namespace MelmeVel.Browser {
         }
 
         public void AddToTorrentsQueue(Game game, string torrentPath) {
+        }
+
+        /// <summary>
+        /// Signs the handler in to a game account; a failed sign-in leaves it signed out.
+        /// </summary>
+        public async Task<bool> SignInGame(string login, string accountName, string password) {
+            SignInResponse response = await handler.쏻(login, accountName, password);
+            return response.Success;
+        }
+
+        public async Task<bool> SignUpGame(string uid, string pwd, string dev, string ticket) {
+            SignUpResponse response = await handler.SignUp(uid, pwd, dev, ticket);
+            return response.Success;
+        }
+
+        /// <summary>
+        /// False when the game is unknown, has no patch list or mapped folder, or nothing newer;
+        /// otherwise the patch runs on and its progress reaches the page.
+        /// </summary>
+        public bool PatchGame(string ident) {
+            bool started = Globals.Games.TryGetValue(ident, out Game game) && handler.쏻(game);
+            Trace.TraceInformation("Patch {0}: {1}", ident, started ? "started" : "refused");
+            return started;
+        }
+
+        /// <summary>
+        /// Starts the game's program from its folder; a refusal (unknown or unmapped game, not
+        /// signed in) is traced and told to the page.
+        /// </summary>
+        public bool LaunchGame(string ident) {
+            try {
+                Game game = Globals.Games[ident];
+                string arguments = handler.쏻(game, game.Arguments ?? "");
+                string folder = Globals.CzSettings.Folders[ident];
+                var process = new Process {
+                    StartInfo = new ProcessStartInfo(Path.Combine(folder, game.Executable), arguments) { WorkingDirectory = folder, UseShellExecute = false },
+                    EnableRaisingEvents = true
+                };
+                // refuses before the program starts when not signed in
+                handler.쏻(game, process);
+                process.Exited += (sender, e) => {
+                    handler.쏩(game, process);
+                    Globals.GameState = 0;
+                    Trace.TraceInformation("Game {0} exited with {1}", ident, process.ExitCode);
+                };
+                Globals.CurrentGame = game;
+                Globals.GameProcess = process;
+                Globals.GameState = 1;
+                process.Start();
+                return true;
+            } catch (Exception e) {
+                Globals.GameState = 0;
+                Trace.TraceError("Launch {0} refused: {1}", ident, e.Message);
+                RunJs("alert(" + JsonConvert.SerializeObject("Launch refused: " + e.Message) + ")");
+                return false;
+            }
         }
     }
 }

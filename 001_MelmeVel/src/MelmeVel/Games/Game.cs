@@ -14,5 +14,12 @@ namespace MelmeVel.Games {
         public Dictionary<string, string> LangMap { get; set; } = new Dictionary<string, string>();
 
         public Dictionary<string, string> Vars { get; set; } = new Dictionary<string, string>();
+
+        /// <summary>
+        /// The game's program, relative to its install folder (Settings.Folders).
+        /// </summary>
+        public string Executable { get; set; }
+
+        public string Arguments { get; set; }
     }
 }
