@@ -76,12 +76,13 @@ namespace MelmeVel.Browser {
                 process.Exited += (sender, e) => {
                     handler.쏩(game, process);
                     Globals.GameState = 0;
-                    Trace.TraceInformation("Game {0} exited with {1}", ident, process.ExitCode);
+                    Trace.TraceInformation("Game {0} exited with {1}, state {2}", ident, process.ExitCode, Globals.GameState);
                 };
                 Globals.CurrentGame = game;
                 Globals.GameProcess = process;
                 Globals.GameState = 1;
                 process.Start();
+                Trace.TraceInformation("Game {0} started: {1} {2}, state {3}", ident, process.StartInfo.FileName, arguments, Globals.GameState);
                 return true;
             } catch (Exception e) {
                 Globals.GameState = 0;
