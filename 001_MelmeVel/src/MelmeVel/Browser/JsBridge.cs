@@ -14,7 +14,7 @@ namespace MelmeVel.Browser {
     /// page's calls.
     /// </summary>
     public class JsBridge {
-        private readonly SnailPatcher handler = new SnailPatcher();
+        internal readonly SnailPatcher handler = new SnailPatcher();
 
         public JsBridge(FrmMain form) {
         }
