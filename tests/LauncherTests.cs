@@ -103,7 +103,7 @@ namespace Tests {
             Assert.Equal(expected, LocaleConverter.ConvertLocale2Char(locale));
         }
 
-        private static bool Pump(Func<bool> done) {
+        internal static bool Pump(Func<bool> done) {
             for (int i = 0; i < 200 && !done(); i++) {
                 System.Windows.Forms.Application.DoEvents();
                 Thread.Sleep(25);
@@ -112,7 +112,7 @@ namespace Tests {
             return done();
         }
 
-        private class TraceCapture : TraceListener {
+        internal class TraceCapture : TraceListener {
             private readonly StringBuilder text = new StringBuilder();
 
             public string Text {

@@ -45,8 +45,10 @@ namespace Tests {
         public string Url => $"http://127.0.0.1:{Port}/";
 
         public void Dispose() {
-            process.Kill();
-            process.WaitForExit();
+            if (!process.HasExited) {
+                process.Kill();
+                process.WaitForExit();
+            }
         }
     }
 }
