@@ -41,6 +41,7 @@ namespace MelmeVel.Util {
             Torrent torrent = handler.Torrent;
             try {
                 dl.Max = torrent.Files.Sum(f => f.Value);
+                dl.StatusText = "Downloading";
                 foreach (KeyValuePair<string[], long> file in torrent.Files) {
                     string target = Path.Combine(handler.SavePath, Path.Combine(file.Key));
                     if (File.Exists(target) && new FileInfo(target).Length == file.Value) {
@@ -78,12 +79,13 @@ namespace MelmeVel.Util {
             }
         }
 
-        // A single-file seed URL is the file itself unless it ends with '/'; otherwise the
-        // name (and, for several files, the path) is appended.
-        private static string Url(string seed, Torrent torrent, string[] parts) {
+        // A single-file seed URL is the file itself unless it ends with '/'; otherwise the name
+        // (and, for several files, the path inside it) is appended.
+        private static string Url(string seed, Torrent torrent, string[] path) {
             if (torrent.SingleFile && !seed.EndsWith("/")) {
                 return seed;
             }
+            string[] parts = torrent.SingleFile ? path : new[] { torrent.Name }.Concat(path).ToArray();
             return seed.TrimEnd('/') + "/" + string.Join("/", parts.Select(Uri.EscapeDataString));
         }
 

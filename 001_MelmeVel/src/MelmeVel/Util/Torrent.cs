@@ -17,7 +17,11 @@ namespace MelmeVel.Util {
 
         public bool SingleFile { get; }
 
-        /// <summary>Path parts below the save path (the name first) and length of each file.</summary>
+        /// <summary>
+        /// Path parts below the save path and length of each file: the name for a single file,
+        /// the path inside the torrent's folder (name) for several, as the save path is the
+        /// game's folder.
+        /// </summary>
         public List<KeyValuePair<string[], long>> Files { get; } = new List<KeyValuePair<string[], long>>();
 
         public List<string> WebSeeds { get; } = new List<string>();
@@ -32,7 +36,7 @@ namespace MelmeVel.Util {
                 Name = (string)info["name"];
                 if (info.TryGetValue("files", out object files)) {
                     foreach (Dictionary<string, object> f in (List<object>)files) {
-                        Files.Add(new KeyValuePair<string[], long>(new[] { Name }.Concat(((List<object>)f["path"]).Cast<string>()).ToArray(), (long)f["length"]));
+                        Files.Add(new KeyValuePair<string[], long>(((List<object>)f["path"]).Cast<string>().ToArray(), (long)f["length"]));
                     }
                 } else {
                     SingleFile = true;
@@ -51,7 +55,7 @@ namespace MelmeVel.Util {
             }
 
             // Paths that would leave the save path, and negative lengths, are refused.
-            if (Files.Any(f => f.Value < 0 || f.Key.Length < 2 && !SingleFile || f.Key.Any(p => p.Length == 0 || p == "." || p == ".." || p.IndexOfAny(new[] { '/', '\\', ':' }) >= 0))) {
+            if (Files.Any(f => f.Value < 0 || f.Key.Length == 0 || f.Key.Concat(new[] { Name }).Any(p => p.Length == 0 || p == "." || p == ".." || p.IndexOfAny(new[] { '/', '\\', ':' }) >= 0))) {
                 throw new FormatException("Torrent file path not allowed: " + torrentPath);
             }
         }
