@@ -1,8 +1,13 @@
 namespace MelmeVel.Util {
-    // Placeholder with only what FrmMain names; the downloads issue replaces it.
+    /// <summary>What a transfer needs to be resumed: its torrent and where its files go.</summary>
     public class CurlCancelHandler {
-        public Torrent Torrent { get; set; }
+        public Torrent Torrent { get; }
 
-        public string SavePath { get; set; }
+        public string SavePath { get; }
+
+        public CurlCancelHandler(Torrent torrent, string savePath) {
+            Torrent = torrent;
+            SavePath = savePath;
+        }
     }
 }
