@@ -2,7 +2,7 @@
 # Builds every program and runs all tests under Mono and Xvfb; ends with "N passed, N failed".
 set -o pipefail
 cd "$(dirname "$0")"
-dotnet build MelmeVel.sln -nologo -v q || exit 1
+dotnet build MelmeVel.slnx -nologo -v q || exit 1
 export MONO_IOMAP=all
 log=$(mktemp)
 runner=$(find ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48 -name xunit.console.exe)
