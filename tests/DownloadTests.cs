@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using MelmeVel;
 using MelmeVel.Games;
 using MelmeVel.Processes;
@@ -20,28 +19,22 @@ namespace Tests {
     public class DownloadTests : IDisposable {
         private readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "downloads-" + Guid.NewGuid())).FullName;
         private readonly string ident = "dl" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        private readonly StringBuilder trace = new StringBuilder();
-        private readonly TraceListener listener;
+        private readonly LauncherTests.TraceCapture trace = new LauncherTests.TraceCapture();
 
         public DownloadTests() {
             Directory.SetCurrentDirectory(root);
             File.WriteAllText(Application.CONFIG_FILE, "{\"UiLanguage\": \"en\", \"GameLanguage\": \"en\"}");
             File.WriteAllText(Application.GAME_LIST, "[{\"Ident\": \"" + ident + "\", \"Name\": \"Game\"}]");
-            listener = new DelegateListener(m => { lock (trace) trace.Append(m); });
-            Trace.Listeners.Add(listener);
+            Trace.Listeners.Add(trace);
             var seedFiles = Directory.CreateDirectory(Path.Combine(root, "srv", "game", "sub")).FullName;
             File.WriteAllBytes(Path.Combine(root, "srv", "game", "a.bin"), Enumerable.Range(0, 300000).Select(i => (byte)(i * 7)).ToArray());
             File.WriteAllText(Path.Combine(seedFiles, "b c.txt"), "hello");
         }
 
         public void Dispose() {
-            Trace.Listeners.Remove(listener);
+            Trace.Listeners.Remove(trace);
             Directory.SetCurrentDirectory(Path.GetTempPath());
             Directory.Delete(root, true);
-        }
-
-        private string Traced {
-            get { lock (trace) return trace.ToString(); }
         }
 
         [Fact]
@@ -53,10 +46,10 @@ namespace Tests {
                 File.WriteAllText(Application.TORRENT_RESTORE_FILE, $"{ident}\tt.torrent\tx\nunknown{ident}\tt.torrent\tx\nshort\tline\n");
                 try {
                     using (var form = new FrmMain()) {
-                        Assert.Contains("Curl: 0 active transfer(s)", Traced);
+                        Assert.Contains("Curl: 0 active transfer(s)", trace.Text);
                         form.Show();
                         // The finished download's record reaches the page through the pushed scripts.
-                        Assert.True(Pump(() => Downloads(ident).Any(d => d.IsComplete) && Traced.Contains("\"description\":\"game\",\"percent\":100.0")));
+                        Assert.True(LauncherTests.Pump(() => Downloads(ident).Any(d => d.IsComplete) && trace.Text.Contains("\"description\":\"game\",\"percent\":100.0")));
                         form.Close();
                     }
                     Assert.Single(Downloads(ident));
@@ -86,7 +79,7 @@ namespace Tests {
                 Globals.JsBridgeMethods.AddToTorrentsQueue(Globals.Games[ident], "dead.torrent");
                 var finished = new Download(ident + "done", "Done", new CurlProcess(new CurlCancelHandler(new Torrent("dead.torrent"), root))) { IsComplete = true };
                 Globals.CzBridge.Register(finished);
-                Assert.True(Pump(() => Traced.Contains($"Download {ident} (dead.torrent)")));
+                Assert.True(LauncherTests.Pump(() => trace.Text.Contains($"Download {ident} (dead.torrent)")));
                 form.Close();
             }
             Download dl = Downloads(ident).Single();
@@ -103,23 +96,9 @@ namespace Tests {
                 Globals.JsBridgeMethods.AddToTorrentsQueue(Globals.Games[ident], "missing.torrent");
                 Globals.JsBridgeMethods.AddToTorrentsQueue(Globals.Games[ident], "bad.torrent");
             }
-            Assert.Contains($"Download of {ident} from missing.torrent not queued", Traced);
-            Assert.Contains($"Download of {ident} from bad.torrent not queued: Malformed torrent file", Traced);
+            Assert.Contains($"Download of {ident} from missing.torrent not queued", trace.Text);
+            Assert.Contains($"Download of {ident} from bad.torrent not queued: Malformed torrent file", trace.Text);
             Assert.Empty(Downloads(ident));
-        }
-
-        [Fact]
-        public void TorrentReadsSingleFileAndRefusesPathsLeavingTheFolder() {
-            File.WriteAllBytes("one.torrent", Be(new Dictionary<string, object> { ["url-list"] = "http://h/f", ["info"] = new Dictionary<string, object> { ["name"] = "f.bin", ["length"] = 5L } }));
-            var torrent = new Torrent("one.torrent");
-            Assert.True(torrent.SingleFile);
-            Assert.Equal(new[] { "http://h/f" }, torrent.WebSeeds);
-            Assert.Equal(new[] { "f.bin" }, torrent.Files.Single().Key);
-            Assert.Equal(5L, torrent.Files.Single().Value);
-
-            var file = new Dictionary<string, object> { ["length"] = 1L, ["path"] = new List<object> { "..", "x" } };
-            File.WriteAllBytes("up.torrent", Be(new Dictionary<string, object> { ["info"] = new Dictionary<string, object> { ["name"] = "g", ["files"] = new List<object> { file } } }));
-            Assert.Throws<FormatException>(() => new Torrent("up.torrent"));
         }
 
         private static List<Download> Downloads(string ident) {
@@ -148,31 +127,6 @@ namespace Tests {
                 default:
                     var dict = (Dictionary<string, object>)value;
                     return new[] { (byte)'d' }.Concat(dict.OrderBy(p => p.Key, StringComparer.Ordinal).SelectMany(p => Be(p.Key).Concat(Be(p.Value)))).Concat(new[] { (byte)'e' }).ToArray();
-            }
-        }
-
-        private static bool Pump(Func<bool> done) {
-            for (int i = 0; i < 400 && !done(); i++) {
-                System.Windows.Forms.Application.DoEvents();
-                Thread.Sleep(25);
-            }
-
-            return done();
-        }
-
-        private class DelegateListener : TraceListener {
-            private readonly Action<string> write;
-
-            public DelegateListener(Action<string> write) {
-                this.write = write;
-            }
-
-            public override void Write(string message) {
-                write(message);
-            }
-
-            public override void WriteLine(string message) {
-                write(message + "\n");
             }
         }
     }

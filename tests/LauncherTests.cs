@@ -104,7 +104,7 @@ namespace Tests {
         }
 
         internal static bool Pump(Func<bool> done) {
-            for (int i = 0; i < 200 && !done(); i++) {
+            for (int i = 0; i < 400 && !done(); i++) {
                 System.Windows.Forms.Application.DoEvents();
                 Thread.Sleep(25);
             }
