@@ -1,17 +1,19 @@
 using MelmeVel.Util;
 
 namespace MelmeVel.Processes {
-    // Placeholder with only what FrmMain names; the downloads issue replaces it.
+    /// <summary>A game's download, registered with Globals.CzBridge and run by Globals.Curl.</summary>
     public class Download : AppProcess {
-        public Download(string name, string description) : base(name, description) {
+        public string Ident { get; }
+
+        public CurlProcess CurlProcess { get; }
+
+        public Download(string ident, string name, CurlProcess curlProcess) : base(name, curlProcess.CurlCancelHandler.Torrent.Name) {
+            Ident = ident;
+            CurlProcess = curlProcess;
         }
 
-        public string Ident { get; set; }
-
-        public CurlProcess CurlProcess { get; set; }
-
         public override float 쏻() {
-            return Max == 0 ? 0f : 100f * Current / Max;
+            return Max != 0 ? 100f / Max * Current : 0f;
         }
     }
 }

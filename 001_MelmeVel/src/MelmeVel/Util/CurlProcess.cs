@@ -1,6 +1,10 @@
 namespace MelmeVel.Util {
-    // Placeholder with only what FrmMain names; the downloads issue replaces it.
+    /// <summary>One transfer run by CurlClient.</summary>
     public class CurlProcess {
-        public CurlCancelHandler CurlCancelHandler { get; set; }
+        public CurlCancelHandler CurlCancelHandler { get; }
+
+        public CurlProcess(CurlCancelHandler curlCancelHandler) {
+            CurlCancelHandler = curlCancelHandler;
+        }
     }
 }
