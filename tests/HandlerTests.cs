@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using CefSharp.WinForms;
@@ -26,7 +25,7 @@ namespace Tests {
         private readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "handler-" + Guid.NewGuid())).FullName;
         private readonly string folder;
         private readonly TestServer service;
-        private readonly Log log = new Log();
+        private readonly LauncherTests.TraceCapture log = new LauncherTests.TraceCapture();
         private readonly JsBridge bridge = new JsBridge(null);
         private readonly Game game = new Game { Ident = "tera", Name = "Tera", Executable = "game.sh", Arguments = "-lang=쏇", LangMap = { ["en"] = "EN" } };
 
@@ -201,22 +200,6 @@ namespace Tests {
                 Thread.Sleep(100);
             }
             return false;
-        }
-
-        private sealed class Log : TraceListener {
-            private readonly StringBuilder text = new StringBuilder();
-
-            public string Text {
-                get { lock (text) return text.ToString(); }
-            }
-
-            public override void Write(string message) {
-                lock (text) text.Append(message);
-            }
-
-            public override void WriteLine(string message) {
-                Write(message + "\n");
-            }
         }
     }
 }

@@ -23,6 +23,8 @@ namespace Tests {
             File.WriteAllText(startCmd, "#!/bin/sh\necho \"$@\" > started.txt\n");
             Process.Start("chmod", "+x " + startCmd).WaitForExit();
             Directory.SetCurrentDirectory(game);
+            // The form installs its own context only where none was left by an earlier test.
+            SynchronizationContext.SetSynchronizationContext(null);
         }
 
         public void Dispose() {

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using MelmeVel.Authentication.Data;
 using MelmeVel.Games;
 using MelmeVel.Processes;
+using MelmeVel.Util;
 using Newtonsoft.Json;
 using 쏻;
 
@@ -36,17 +37,17 @@ namespace MelmeVel.Browser {
             // Files come from the torrent's HTTP web seeds only (see CurlClient). A missing or
             // malformed torrent file is traced and nothing is queued.
             try {
-                var torrent = new Util.Torrent(torrentPath);
+                var torrent = new Torrent(torrentPath);
                 if (!Globals.CzSettings.Folders.TryGetValue(game.Ident, out string savePath)) {
-                    savePath = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, game.Ident);
+                    savePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, game.Ident);
                     Globals.CzSettings.Folders[game.Ident] = savePath;
                     Globals.CzSettings.SaveToJsonFile();
                 }
-                var download = new Download(game.Ident, game.Name ?? game.Ident, new Util.CurlProcess(new Util.CurlCancelHandler(torrent, savePath)));
+                var download = new Download(game.Ident, game.Name ?? game.Ident, new CurlProcess(new CurlCancelHandler(torrent, savePath)));
                 Globals.CzBridge.Register(download);
                 Globals.Curl.Start(download);
-            } catch (System.Exception e) {
-                System.Diagnostics.Trace.TraceError("Download of {0} from {1} not queued: {2}", game.Ident, torrentPath, e.Message);
+            } catch (Exception e) {
+                Trace.TraceError("Download of {0} from {1} not queued: {2}", game.Ident, torrentPath, e.Message);
             }
         }
 
