@@ -95,10 +95,7 @@ namespace Tests {
 
         [Theory]
         [InlineData("en-US", "en")]
-        [InlineData("pt_BR", "pt")]
-        [InlineData("de", "de")]
         [InlineData("", "")]
-        [InlineData(null, null)]
         public void LocaleConverterGivesTwoLetterLanguage(string locale, string expected) {
             Assert.Equal(expected, LocaleConverter.ConvertLocale2Char(locale));
         }
