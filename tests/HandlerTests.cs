@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -21,7 +20,6 @@ namespace Tests {
     /// the account-service stand-in and a static patch server.
     /// </summary>
     public class HandlerTests : IDisposable {
-        private static readonly string Stub = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/account_service.py"));
         private readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "handler-" + Guid.NewGuid())).FullName;
         private readonly string folder;
         private readonly TestServer service;
@@ -33,7 +31,7 @@ namespace Tests {
             folder = Directory.CreateDirectory(Path.Combine(root, "game")).FullName;
             File.WriteAllText(Path.Combine(root, "accounts.json"), "{\"alice\": \"pw1\"}");
             File.WriteAllText(Path.Combine(root, "servers.json"), "{\"Servers\": [" + Server(2, "10.0.0.2") + ", " + Server(7, "10.0.0.7") + ", " + Server(5, "10.0.0.5") + "], \"LastServerId\": 7}");
-            service = new TestServer(root, Stub, Path.Combine(root, "accounts.json"), Path.Combine(root, "servers.json"));
+            service = new TestServer(root, TestServer.AccountService, Path.Combine(root, "accounts.json"), Path.Combine(root, "servers.json"));
             game.Vars["쏺"] = service.Url + "servers";
             Globals.CzSettings = new Settings(Path.Combine(root, "settings.json"), false) { AccountServiceUrl = service.Url, GameLanguage = "en" };
             Globals.CzSettings.Folders["tera"] = folder;
@@ -74,9 +72,9 @@ namespace Tests {
         public void PatchAppliesNewerPatchesOldestFirstAndWritesVersion() {
             string patches = Directory.CreateDirectory(Path.Combine(root, "patches")).FullName;
             File.WriteAllText(Path.Combine(patches, "list.txt"), "// list\n1 p1.zip\n3 p3.zip\n2 p2.zip\n");
-            Zip(Path.Combine(patches, "p1.zip"), "+skip.txt", "skip.txt");
-            Zip(Path.Combine(patches, "p2.zip"), "+data/a.txt\n-old.txt", "data/a.txt");
-            Zip(Path.Combine(patches, "p3.zip"), "+data/a.txt", "data/a.txt");
+            PatcherTests.Zip(Path.Combine(patches, "p1.zip"), "+skip.txt", "skip.txt");
+            PatcherTests.Zip(Path.Combine(patches, "p2.zip"), "+data/a.txt\n-old.txt", "data/a.txt");
+            PatcherTests.Zip(Path.Combine(patches, "p3.zip"), "+data/a.txt", "data/a.txt");
             File.WriteAllText(Path.Combine(folder, "old.txt"), "old");
             File.WriteAllText(Path.Combine(folder, "쎩"), "1");
 
@@ -84,12 +82,12 @@ namespace Tests {
             using (var web = new TestServer(patches)) {
                 game.PatchList = web.Url + "list.txt";
                 Assert.True(bridge.PatchGame("tera"));
-                Assert.True(Wait(() => File.ReadAllText(Path.Combine(folder, "쎩")) == "3"));
+                Assert.True(LauncherTests.Pump(() => File.ReadAllText(Path.Combine(folder, "쎩")) == "3"));
                 var client = (쏠)Globals.CzBridge.GetActiveProcesses().Last();
                 Assert.True(client.IsComplete);
                 Assert.Equal(100f, client.쏻());
             }
-            Assert.Equal("p3.zip", File.ReadAllText(Path.Combine(folder, "data/a.txt")));
+            Assert.Equal("p3.zip:data/a.txt", File.ReadAllText(Path.Combine(folder, "data/a.txt")));
             Assert.False(File.Exists(Path.Combine(folder, "old.txt")));
             Assert.False(File.Exists(Path.Combine(folder, "skip.txt")));
 
@@ -101,8 +99,8 @@ namespace Tests {
         public async Task PatchEntryLeavingFolderStopsAtVersionReached() {
             string patches = Directory.CreateDirectory(Path.Combine(root, "patches")).FullName;
             File.WriteAllText(Path.Combine(patches, "list.txt"), "1 p1.zip\n2 p2.zip\n");
-            Zip(Path.Combine(patches, "p1.zip"), "+a.txt", "a.txt");
-            Zip(Path.Combine(patches, "p2.zip"), "-../outside.txt", "a.txt");
+            PatcherTests.Zip(Path.Combine(patches, "p1.zip"), "+a.txt", "a.txt");
+            PatcherTests.Zip(Path.Combine(patches, "p2.zip"), "-../outside.txt", "a.txt");
             using (var web = new TestServer(patches)) {
                 var client = new 쏠("tera", "Tera", web.Url + "list.txt", folder, 0);
                 Assert.True(client.쏮());
@@ -127,11 +125,11 @@ namespace Tests {
             Assert.True(bridge.LaunchGame("tera"));
             Assert.Equal(1, Globals.GameState);
             Assert.Same(game, Globals.CurrentGame);
-            Assert.True(Wait(() => Globals.GameState == 0 && Globals.GameProcess.HasExited));
+            Assert.True(LauncherTests.Pump(() => Globals.GameState == 0 && Globals.GameProcess.HasExited));
             Assert.Equal("-lang=쏛\n", File.ReadAllText(Path.Combine(folder, "args.txt")));
             Assert.Equal("lang", File.ReadAllText(Path.Combine(folder, "쏽")));
             // no user32 here: the message window's failure is traced by the handler
-            Assert.True(Wait(() => log.Text.Contains("쏩쏲")));
+            Assert.True(LauncherTests.Pump(() => log.Text.Contains("쏩쏲")));
         }
 
         [Fact]
@@ -176,30 +174,6 @@ namespace Tests {
 
         private static string Server(int id, string address) {
             return $"{{\"ServerId\": {id}, \"Name\": \"S{id}\", \"Category\": \"PVE\", \"Open\": \"open\", \"Crowdness\": \"low\", \"CharacterCount\": 1, \"Address\": \"{address}\", \"Port\": {7800 + id}}}";
-        }
-
-        private static void Zip(string path, string changes, string file) {
-            using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create)) {
-                using (var writer = new StreamWriter(zip.CreateEntry("changes.txt").Open())) {
-                    writer.Write(changes);
-                }
-                using (var writer = new StreamWriter(zip.CreateEntry("files/" + file).Open())) {
-                    writer.Write(Path.GetFileName(path));
-                }
-            }
-        }
-
-        private static bool Wait(Func<bool> condition) {
-            for (int i = 0; i < 100; i++) {
-                try {
-                    if (condition()) {
-                        return true;
-                    }
-                } catch (IOException) {
-                }
-                Thread.Sleep(100);
-            }
-            return false;
         }
     }
 }

@@ -100,8 +100,18 @@ namespace Tests {
             Assert.Equal(expected, LocaleConverter.ConvertLocale2Char(locale));
         }
 
+        /// <summary>
+        /// Pumps the form's messages until done holds, for up to 30 s; a file still being written
+        /// (IOException) counts as not done yet.
+        /// </summary>
         internal static bool Pump(Func<bool> done) {
-            for (int i = 0; i < 400 && !done(); i++) {
+            for (int i = 0; i < 1200; i++) {
+                try {
+                    if (done()) {
+                        return true;
+                    }
+                } catch (IOException) {
+                }
                 System.Windows.Forms.Application.DoEvents();
                 Thread.Sleep(25);
             }

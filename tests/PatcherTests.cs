@@ -63,9 +63,9 @@ namespace Tests {
             File.WriteAllText("old.txt", "old");
             File.WriteAllText(Path.Combine(server, "patches_version.xml"), "3");
             File.WriteAllText(Path.Combine(server, "patches_list.xml"), "// patches\n1 p1.zip\n3 p3.zip\n2 p2.zip\n4 p4.zip\n");
-            Zip("p1.zip", "+skip.txt", "skip.txt");
-            Zip("p2.zip", "+a.txt\n-old.txt", "a.txt");
-            Zip("p3.zip", "+a.txt\n+sub/c.txt", "a.txt", "sub/c.txt");
+            Zip(Path.Combine(server, "p1.zip"), "+skip.txt", "skip.txt");
+            Zip(Path.Combine(server, "p2.zip"), "+a.txt\n-old.txt", "a.txt");
+            Zip(Path.Combine(server, "p3.zip"), "+a.txt\n+sub/c.txt", "a.txt", "sub/c.txt");
 
             using (var web = new TestServer(server)) {
                 FrmMain form = Open(web.Url);
@@ -87,7 +87,7 @@ namespace Tests {
         public void PatchEntryOutsideTheFolderFailsThePatch() {
             File.WriteAllText(Path.Combine(server, "patches_version.xml"), "1");
             File.WriteAllText(Path.Combine(server, "patches_list.xml"), "1 p1.zip\n");
-            Zip("p1.zip", "+../evil.txt", "../evil.txt");
+            Zip(Path.Combine(server, "p1.zip"), "+../evil.txt", "../evil.txt");
 
             using (var web = new TestServer(server)) {
                 FrmMain form = Open(web.Url);
@@ -108,7 +108,7 @@ namespace Tests {
                 FrmMain form = Open(web.Url);
                 WaitForStatus(form, "No updates found.");
                 Control<Button>(form, "BtnStart").PerformClick();
-                WaitFor(() => form.IsDisposed && File.Exists("started.txt"));
+                Assert.True(LauncherTests.Pump(() => form.IsDisposed && File.Exists("started.txt")));
                 Thread.Sleep(200);
                 Assert.Equal("-fast", File.ReadAllText("started.txt").Trim());
 
@@ -124,7 +124,7 @@ namespace Tests {
                 form = Open(web.Url, Path.Combine(game, "missing.sh"));
                 WaitForStatus(form, "No updates found.");
                 Control<Button>(form, "BtnStart").PerformClick();
-                WaitFor(() => form.IsDisposed);
+                Assert.True(LauncherTests.Pump(() => form.IsDisposed));
                 closer.Stop();
                 Assert.Equal("Start file not found.", shown);
             }
@@ -134,13 +134,13 @@ namespace Tests {
         public void AutoPatchesWithoutButtonsThenStarts() {
             File.WriteAllText(Path.Combine(server, "patches_version.xml"), "1");
             File.WriteAllText(Path.Combine(server, "patches_list.xml"), "1 p1.zip\n");
-            Zip("p1.zip", "+a.txt", "a.txt");
+            Zip(Path.Combine(server, "p1.zip"), "+a.txt", "a.txt");
 
             using (var web = new TestServer(server)) {
                 FrmMain form = Open(web.Url, startCmd, "auto");
                 Assert.False(Control<Button>(form, "BtnPatch").Visible);
                 Assert.False(Control<Button>(form, "BtnStart").Visible);
-                WaitFor(() => form.IsDisposed && File.Exists("started.txt"));
+                Assert.True(LauncherTests.Pump(() => form.IsDisposed && File.Exists("started.txt")));
             }
 
             Assert.Equal("p1.zip:a.txt", File.ReadAllText("a.txt"));
@@ -161,14 +161,14 @@ namespace Tests {
         /// <summary>
         /// A patch archive whose files hold their archive's and their own name.
         /// </summary>
-        private void Zip(string name, string changes, params string[] files) {
-            using (ZipArchive zip = ZipFile.Open(Path.Combine(server, name), ZipArchiveMode.Create)) {
+        internal static void Zip(string path, string changes, params string[] files) {
+            using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create)) {
                 using (var writer = new StreamWriter(zip.CreateEntry("changes.txt").Open())) {
                     writer.Write(changes);
                 }
                 foreach (string file in files) {
                     using (var writer = new StreamWriter(zip.CreateEntry("files/" + file).Open())) {
-                        writer.Write(name + ":" + file);
+                        writer.Write(Path.GetFileName(path) + ":" + file);
                     }
                 }
             }
@@ -179,16 +179,7 @@ namespace Tests {
         }
 
         private static void WaitForStatus(FrmMain form, string status) {
-            WaitFor(() => Control<Label>(form, "LblStatus").Text == status);
-        }
-
-        internal static void WaitFor(Func<bool> condition) {
-            var watch = Stopwatch.StartNew();
-            while (!condition() && watch.Elapsed < TimeSpan.FromSeconds(30)) {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-            Assert.True(condition());
+            Assert.True(LauncherTests.Pump(() => Control<Label>(form, "LblStatus").Text == status));
         }
     }
 }

@@ -15,7 +15,7 @@ namespace Tests {
             Directory.SetCurrentDirectory(root);
             File.WriteAllText("accounts.json", "{\"a+b\": \"pw\"}");
             File.WriteAllText("servers.json", "{}");
-            accountService = new TestServer(root, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/account_service.py"), "accounts.json", "servers.json");
+            accountService = new TestServer(root, TestServer.AccountService, "accounts.json", "servers.json");
             File.WriteAllText(Application.CONFIG_FILE, "{\"AccountServiceUrl\": \"" + accountService.Url + "\"}");
             File.WriteAllText(Application.GAME_LIST, "[]");
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -14,6 +15,9 @@ namespace Tests {
     /// README's runs use; disposed at the end of a test.
     /// </summary>
     sealed class TestServer : IDisposable {
+        /// <summary>The account service stand-in, served with an accounts and a servers file.</summary>
+        public static readonly string AccountService = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/account_service.py"));
+
         private readonly Process process;
 
         public TestServer(string folder, string script = null, params string[] args) {
