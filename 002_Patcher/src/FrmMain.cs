@@ -199,8 +199,21 @@ namespace Patcher
                 return;
             }
 
-            int localVersion = await GetLocalVersion();
-            int remoteVersion = await GetRemoteVersion();
+            int localVersion;
+            int remoteVersion;
+
+            try
+            {
+                localVersion = await GetLocalVersion();
+                remoteVersion = await GetRemoteVersion();
+            }
+            catch (Exception ex)
+            {
+                Trace.TraceError($"Patch: {ex}");
+                SetStatus("Failed to check version.");
+                EnableButtons(false, false);
+                return;
+            }
 
             var patches = patchList.Where(a => a.Version > localVersion && a.Version <= remoteVersion);
 
@@ -290,13 +303,14 @@ namespace Patcher
 
                         string tempPath = Path.GetTempFileName();
 
-                        await wc.DownloadFileTaskAsync(url, tempPath);
-
                         patch.FilePath = tempPath;
+
+                        await wc.DownloadFileTaskAsync(url, tempPath);
                     }
                     catch (WebException ex)
                     {
                         Trace.TraceError($"DownloadPatchFiles: {ex}");
+                        RemoveTempPatchFiles(patches.Where(a => a.FilePath != null));
                         SetStatus("Failed to download '{0}'.", patch.FileName);
                         SetDownloadStatus("");
                         return false;
@@ -331,6 +345,7 @@ namespace Patcher
                     catch (Exception ex)
                     {
                         Trace.TraceError($"ApplyPatches: {ex}");
+                        RemoveTempPatchFiles(patches);
                         SetStatus("Failed to apply patch '{0}'.", patch.FileName);
                         return false;
                     }
@@ -366,6 +381,11 @@ namespace Patcher
                         while ((line = sr.ReadLine()) != null)
                         {
                             line = line.Trim();
+
+                            if (line.Length == 0)
+                            {
+                                continue;
+                            }
 
                             char command = line[0];
                             string filePath = line.Substring(1);

@@ -13,7 +13,7 @@ namespace Patcher
         public string FileName { get; }
 
         /// <summary>
-        /// The downloaded archive's temporary path, set once it is fetched.
+        /// The archive's temporary path, set as its download begins.
         /// </summary>
         public string FilePath { get; set; }
     }
