@@ -23,8 +23,11 @@ namespace Tests {
             File.WriteAllText(startCmd, "#!/bin/sh\necho \"$@\" > started.txt\n");
             Process.Start("chmod", "+x " + startCmd).WaitForExit();
             Directory.SetCurrentDirectory(game);
-            // The form installs its own context only where none was left by an earlier test.
-            SynchronizationContext.SetSynchronizationContext(null);
+            // Mono posts every form's continuations to one control, made on the thread of the first
+            // form; tests run on changing threads, so that control is made anew on this one.
+            var invoker = new System.Windows.Forms.Control();
+            invoker.CreateControl();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, invoker);
         }
 
         public void Dispose() {
@@ -64,7 +67,7 @@ namespace Tests {
             File.WriteAllText(Path.Combine(server, "patches_version.xml"), "3");
             File.WriteAllText(Path.Combine(server, "patches_list.xml"), "// patches\n1 p1.zip\n3 p3.zip\n2 p2.zip\n4 p4.zip\n");
             Zip(Path.Combine(server, "p1.zip"), "+skip.txt", "skip.txt");
-            Zip(Path.Combine(server, "p2.zip"), "+a.txt\n-old.txt", "a.txt");
+            Zip(Path.Combine(server, "p2.zip"), "+a.txt\n\n-old.txt", "a.txt");
             Zip(Path.Combine(server, "p3.zip"), "+a.txt\n+sub/c.txt", "a.txt", "sub/c.txt");
 
             using (var web = new TestServer(server)) {
@@ -132,11 +135,17 @@ namespace Tests {
 
         [Fact]
         public void AutoPatchesWithoutButtonsThenStarts() {
-            File.WriteAllText(Path.Combine(server, "patches_version.xml"), "1");
+            File.WriteAllText(Path.Combine(server, "patches_version.xml"), "x");
             File.WriteAllText(Path.Combine(server, "patches_list.xml"), "1 p1.zip\n");
             Zip(Path.Combine(server, "p1.zip"), "+a.txt", "a.txt");
 
             using (var web = new TestServer(server)) {
+                FrmMain failed = Open(web.Url, startCmd, "auto");
+                WaitForStatus(failed, "Failed to check version.");
+                failed.Close();
+                Assert.False(File.Exists("started.txt"));
+
+                File.WriteAllText(Path.Combine(server, "patches_version.xml"), "1");
                 FrmMain form = Open(web.Url, startCmd, "auto");
                 Assert.False(Control<Button>(form, "BtnPatch").Visible);
                 Assert.False(Control<Button>(form, "BtnStart").Visible);
