@@ -10,9 +10,9 @@ using CefSharp.WinForms;
 using MelmeVel;
 using MelmeVel.Browser;
 using MelmeVel.Games;
+using MelmeVel.Handlers.Tera;
 using MelmeVel.Handlers.Tera.Data;
 using Xunit;
-using 쏻;
 
 namespace Tests {
     /// <summary>

@@ -4,10 +4,10 @@ using System.IO;
 using System.Threading.Tasks;
 using MelmeVel.Authentication.Data;
 using MelmeVel.Games;
+using MelmeVel.Handlers.Tera;
 using MelmeVel.Processes;
 using MelmeVel.Util;
 using Newtonsoft.Json;
-using 쏻;
 
 namespace MelmeVel.Browser {
     /// <summary>

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using MelmeVel.Authentication.Data;
 using MelmeVel.Games;
 
-namespace 쏻
+namespace MelmeVel.Handlers.Tera
 {
     /// <summary>
     /// The game handler: launch arguments, the running game, patching and game-account sign-in.

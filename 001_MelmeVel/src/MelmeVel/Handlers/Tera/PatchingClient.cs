@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using MelmeVel.Processes;
 
-namespace 쏻
+namespace MelmeVel.Handlers.Tera
 {
     /// <summary>
     /// Patching client: the patch list holds "version filename" lines (// comments), archive names

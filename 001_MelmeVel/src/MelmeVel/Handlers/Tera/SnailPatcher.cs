@@ -12,7 +12,7 @@ using MelmeVel.Handlers.Tera.Data;
 using MelmeVel.Processes;
 using Newtonsoft.Json;
 
-namespace 쏻
+namespace MelmeVel.Handlers.Tera
 {
     class SnailPatcher : 쏅
     {

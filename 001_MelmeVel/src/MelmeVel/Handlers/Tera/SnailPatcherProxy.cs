@@ -7,7 +7,7 @@ using System.Text;
 using MelmeVel.Games;
 using MelmeVel.Handlers.Tera.Data;
 
-namespace 쏻
+namespace MelmeVel.Handlers.Tera
 {
     class SnailPatcherProxy : 쏮
     {

@@ -1,4 +1,4 @@
-namespace 쏻.a
+namespace MelmeVel.Handlers.Tera.a
 {
     /// <summary>
     /// Hidden strings: each accessor returns just its own name.
