@@ -83,9 +83,9 @@ namespace Tests {
                 game.PatchList = web.Url + "list.txt";
                 Assert.True(bridge.PatchGame("tera"));
                 Assert.True(LauncherTests.Pump(() => File.ReadAllText(Path.Combine(folder, "쎩")) == "3"));
-                var client = (쏠)Globals.CzBridge.GetActiveProcesses().Last();
+                var client = (PatchingClient)Globals.CzBridge.GetActiveProcesses().Last();
                 Assert.True(client.IsComplete);
-                Assert.Equal(100f, client.쏻());
+                Assert.Equal(100f, client.GetPercent());
             }
             Assert.Equal("p3.zip:data/a.txt", File.ReadAllText(Path.Combine(folder, "data/a.txt")));
             Assert.False(File.Exists(Path.Combine(folder, "old.txt")));
@@ -102,12 +102,12 @@ namespace Tests {
             PatcherTests.Zip(Path.Combine(patches, "p1.zip"), "+a.txt", "a.txt");
             PatcherTests.Zip(Path.Combine(patches, "p2.zip"), "-../outside.txt", "a.txt");
             using (var web = new TestServer(patches)) {
-                var client = new 쏠("tera", "Tera", web.Url + "list.txt", folder, 0);
-                Assert.True(client.쏮());
-                await client.쎚();
+                var client = new PatchingClient("tera", "Tera", web.Url + "list.txt", folder, 0);
+                Assert.True(client.CheckForPatches());
+                await client.Patch();
                 Assert.True(client.Cancelled);
-                Assert.Equal(1, client.쏓());
-                Assert.False(new 쏠("tera", "Tera", web.Url + "none.txt", folder, 0).쏮());
+                Assert.Equal(1, client.GetVersion());
+                Assert.False(new PatchingClient("tera", "Tera", web.Url + "none.txt", folder, 0).CheckForPatches());
             }
         }
 
@@ -136,15 +136,15 @@ namespace Tests {
         public void LanguageFallsBackToFirstMappedThenDefault() {
             var handler = new SnailPatcher();
             Globals.CzSettings.GameLanguage = "fr";
-            handler.쏻(game, "");
+            handler.PrepareArguments(game, "");
             Assert.Contains("쏑fr쎧EN쏋", log.Text);
             Assert.Contains("쎸", log.Text);
 
             game.LangMap.Clear();
-            handler.쏻(game, "");
+            handler.PrepareArguments(game, "");
             Assert.Contains("쏑fr쏰쏚쏋", log.Text);
             Globals.CzSettings.Folders.Clear();
-            Assert.Throws<ArgumentException>(() => handler.쏻(game, ""));
+            Assert.Throws<ArgumentException>(() => handler.PrepareArguments(game, ""));
         }
 
         [Fact]

@@ -55,7 +55,7 @@ namespace MelmeVel.Browser {
         /// Signs the handler in to a game account; a failed sign-in leaves it signed out.
         /// </summary>
         public async Task<bool> SignInGame(string login, string accountName, string password) {
-            SignInResponse response = await handler.쏻(login, accountName, password);
+            SignInResponse response = await handler.SignIn(login, accountName, password);
             return response.Success;
         }
 
@@ -69,7 +69,7 @@ namespace MelmeVel.Browser {
         /// otherwise the patch runs on and its progress reaches the page.
         /// </summary>
         public bool PatchGame(string ident) {
-            bool started = Globals.Games.TryGetValue(ident, out Game game) && handler.쏻(game);
+            bool started = Globals.Games.TryGetValue(ident, out Game game) && handler.Patch(game);
             Trace.TraceInformation("Patch {0}: {1}", ident, started ? "started" : "refused");
             return started;
         }
@@ -81,16 +81,16 @@ namespace MelmeVel.Browser {
         public bool LaunchGame(string ident) {
             try {
                 Game game = Globals.Games[ident];
-                string arguments = handler.쏻(game, game.Arguments ?? "");
+                string arguments = handler.PrepareArguments(game, game.Arguments ?? "");
                 string folder = Globals.CzSettings.Folders[ident];
                 var process = new Process {
                     StartInfo = new ProcessStartInfo(Path.Combine(folder, game.Executable), arguments) { WorkingDirectory = folder, UseShellExecute = false },
                     EnableRaisingEvents = true
                 };
                 // refuses before the program starts when not signed in
-                handler.쏻(game, process);
+                handler.OnLaunch(game, process);
                 process.Exited += (sender, e) => {
-                    handler.쏩(game, process);
+                    handler.OnExit(game, process);
                     Globals.GameState = 0;
                     Trace.TraceInformation("Game {0} exited with {1}, state {2}", ident, process.ExitCode, Globals.GameState);
                 };

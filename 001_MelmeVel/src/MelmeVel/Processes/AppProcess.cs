@@ -24,7 +24,7 @@ namespace MelmeVel.Processes {
         /// <summary>
         /// Percent done.
         /// </summary>
-        public abstract float 쏻();
+        public abstract float GetPercent();
 
         /// <summary>
         /// One JSON record without its outer braces; the caller wraps it.
@@ -33,7 +33,7 @@ namespace MelmeVel.Processes {
             string json = JsonConvert.SerializeObject(new {
                 name = Name,
                 description = Description,
-                percent = 쏻(),
+                percent = GetPercent(),
                 status = StatusText,
                 complete = IsComplete,
                 cancelled = Cancelled

@@ -12,7 +12,7 @@ namespace MelmeVel.Processes {
             CurlProcess = curlProcess;
         }
 
-        public override float 쏻() {
+        public override float GetPercent() {
             return Max != 0 ? 100f / Max * Current : 0f;
         }
     }

@@ -7,7 +7,7 @@ namespace MelmeVel.Processes
 {
     class SimulatedProcess : AppProcess
     {
-        public override float 쏻()
+        public override float GetPercent()
         {
             if (Max != 0)
             {

@@ -11,23 +11,23 @@ namespace MelmeVel.Handlers.Tera
     /// <summary>
     /// The game handler: launch arguments, the running game, patching and game-account sign-in.
     /// </summary>
-    abstract class 쏅
+    abstract class GameHandler
     {
-        public abstract string 쏻(Game game, string arg);
+        public abstract string PrepareArguments(Game game, string arg);
 
-        public abstract void 쏻(Game game, Process process);
+        public abstract void OnLaunch(Game game, Process process);
 
-        public abstract void 쏩(Game game, Process process);
+        public abstract void OnExit(Game game, Process process);
 
-        public abstract bool 쏻(Game game);
+        public abstract bool Patch(Game game);
 
-        public abstract Task<SignInResponse> 쏻(string login, string accountName, string password);
+        public abstract Task<SignInResponse> SignIn(string login, string accountName, string password);
     }
 
     /// <summary>
-    /// A hidden Win32 window whose WM_COPYDATA messages go to 쏻(IntPtr, CopyDataStruct).
+    /// A hidden Win32 window whose WM_COPYDATA messages go to OnCopyData.
     /// </summary>
-    abstract class 쏮
+    abstract class MessageWindow
     {
         private readonly string className;
 
@@ -38,7 +38,7 @@ namespace MelmeVel.Handlers.Tera
 
         private IntPtr handle;
 
-        protected 쏮(string className, string windowName)
+        protected MessageWindow(string className, string windowName)
         {
             this.className = className;
             this.windowName = windowName;
@@ -47,13 +47,13 @@ namespace MelmeVel.Handlers.Tera
         /// <summary>
         /// Creates the window and runs its message loop until the window is gone.
         /// </summary>
-        public void 쏻()
+        public void Run()
         {
             wndProc = WindowProc;
             var windowClass = new NativeMethods.WndClass
             {
                 lpfnWndProc = Marshal.GetFunctionPointerForDelegate(wndProc),
-                hInstance = Marshal.GetHINSTANCE(typeof(쏮).Module),
+                hInstance = Marshal.GetHINSTANCE(typeof(MessageWindow).Module),
                 lpszClassName = className
             };
             if (NativeMethods.RegisterClass(ref windowClass) == 0)
@@ -81,7 +81,7 @@ namespace MelmeVel.Handlers.Tera
             }
             try
             {
-                쏻(wParam, Marshal.PtrToStructure<NativeMethods.CopyDataStruct>(lParam));
+                OnCopyData(wParam, Marshal.PtrToStructure<NativeMethods.CopyDataStruct>(lParam));
             }
             catch (Exception exception)
             {
@@ -90,12 +90,12 @@ namespace MelmeVel.Handlers.Tera
             return new IntPtr(1);
         }
 
-        protected abstract void 쏻(IntPtr hwnd, NativeMethods.CopyDataStruct s);
+        protected abstract void OnCopyData(IntPtr hwnd, NativeMethods.CopyDataStruct s);
 
         /// <summary>
         /// Sends data to hwnd as WM_COPYDATA, message in dwData.
         /// </summary>
-        protected bool 쏻(IntPtr hwnd, int message, byte[] data)
+        protected bool SendCopyData(IntPtr hwnd, int message, byte[] data)
         {
             IntPtr buffer = Marshal.AllocHGlobal(Math.Max(data.Length, 1));
             IntPtr pointer = IntPtr.Zero;
@@ -118,7 +118,7 @@ namespace MelmeVel.Handlers.Tera
     /// <summary>
     /// A window found by NativeMethods.FindWindows.
     /// </summary>
-    class 쎺
+    class WindowInfo
     {
         public IntPtr Handle { get; private set; }
 
@@ -126,17 +126,17 @@ namespace MelmeVel.Handlers.Tera
 
         public string ClassName { get; private set; }
 
-        public void 쏻(IntPtr handle)
+        public void SetHandle(IntPtr handle)
         {
             Handle = handle;
         }
 
-        public void 쏩(string windowName)
+        public void SetWindowName(string windowName)
         {
             WindowName = windowName;
         }
 
-        public void 쏻(string className)
+        public void SetClassName(string className)
         {
             ClassName = className;
         }
@@ -145,13 +145,13 @@ namespace MelmeVel.Handlers.Tera
     /// <summary>
     /// Message ids (dwData) between the game and SnailPatcherProxy.
     /// </summary>
-    enum 쏒
+    enum MessageId
     {
-        쏻 = 1,
-        쏩 = 2,
-        쎒 = 3,
-        쏿 = 4,
-        쎰 = 5,
-        쎴 = 6
+        AccountNameRequest = 1,
+        AccountName = 2,
+        TicketRequest = 3,
+        Ticket = 4,
+        ServerListRequest = 5,
+        ServerList = 6
     }
 }

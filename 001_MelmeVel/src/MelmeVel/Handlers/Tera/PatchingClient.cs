@@ -16,7 +16,7 @@ namespace MelmeVel.Handlers.Tera
     /// relative to the list's URL; each archive's changes.txt has +path (copy from files/) and
     /// -path (delete) lines, as for the patcher program.
     /// </summary>
-    class 쏠 : AppProcess
+    class PatchingClient : AppProcess
     {
         private readonly string patchListUrl;
 
@@ -26,14 +26,14 @@ namespace MelmeVel.Handlers.Tera
 
         private List<KeyValuePair<int, string>> patches = new List<KeyValuePair<int, string>>();
 
-        public 쏠(string ident, string name, string patchListUrl, string installFolder, int localVersion) : base(name, ident)
+        public PatchingClient(string ident, string name, string patchListUrl, string installFolder, int localVersion) : base(name, ident)
         {
             this.patchListUrl = patchListUrl;
             this.installFolder = installFolder;
             version = localVersion;
         }
 
-        public override float 쏻()
+        public override float GetPercent()
         {
             return Max == 0 ? 0f : 100f * Current / Max;
         }
@@ -41,7 +41,7 @@ namespace MelmeVel.Handlers.Tera
         /// <summary>
         /// Reads the patch list: true when it holds a patch newer than the local version.
         /// </summary>
-        public bool 쏮()
+        public bool CheckForPatches()
         {
             try
             {
@@ -65,7 +65,7 @@ namespace MelmeVel.Handlers.Tera
         /// <summary>
         /// Downloads and applies the newer patches, oldest first; stops at the first failure.
         /// </summary>
-        public async Task 쎚()
+        public async Task Patch()
         {
             Max = patches.Count;
             try
@@ -98,7 +98,7 @@ namespace MelmeVel.Handlers.Tera
             }
         }
 
-        public int 쏓()
+        public int GetVersion()
         {
             return version;
         }

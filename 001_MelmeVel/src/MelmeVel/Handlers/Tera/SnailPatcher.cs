@@ -14,7 +14,7 @@ using Newtonsoft.Json;
 
 namespace MelmeVel.Handlers.Tera
 {
-    class SnailPatcher : 쏅
+    class SnailPatcher : GameHandler
     {
         private const string VERSION_FILE_NAME = "version_czl";
 
@@ -22,7 +22,7 @@ namespace MelmeVel.Handlers.Tera
 
         private bool loopbacked;
 
-        private 쏮 proxy;
+        private MessageWindow proxy;
 
         public string AccountName { get; private set; }
 
@@ -33,7 +33,7 @@ namespace MelmeVel.Handlers.Tera
         public bool IsSignedIn { get; private set; }
 
         #region Authentication Client
-        public override string 쏻(Game game, string arg)
+        public override string PrepareArguments(Game game, string arg)
         {
             if (!Globals.CzSettings.Folders.TryGetValue(game.Ident, out string targetFolder))
             {
@@ -86,7 +86,7 @@ namespace MelmeVel.Handlers.Tera
             }
         }
 
-        public override void 쏻(Game game, System.Diagnostics.Process process)
+        public override void OnLaunch(Game game, System.Diagnostics.Process process)
         {
             if (!IsSignedIn)
             {
@@ -100,7 +100,7 @@ namespace MelmeVel.Handlers.Tera
                     try
                     {
                         this.proxy = new SnailPatcherProxy(game, this);
-                        this.proxy.쏻();
+                        this.proxy.Run();
                     }
                     catch (Exception exception)
                     {
@@ -114,11 +114,11 @@ namespace MelmeVel.Handlers.Tera
             }
         }
 
-        public override void 쏩(Game game, System.Diagnostics.Process process)
+        public override void OnExit(Game game, System.Diagnostics.Process process)
         {
         }
 
-        public override bool 쏻(Game game)
+        public override bool Patch(Game game)
         {
             // check if patchlist available
             if (string.IsNullOrWhiteSpace(game.PatchList))
@@ -138,8 +138,8 @@ namespace MelmeVel.Handlers.Tera
                 int.TryParse(File.ReadAllText(localVersionFile), out localVersion);
             }
             // launches patching client
-            var patchingClient = new 쏠(game.Ident, game.Name, game.PatchList, installFolder, localVersion);
-            if (!patchingClient.쏮())
+            var patchingClient = new PatchingClient(game.Ident, game.Name, game.PatchList, installFolder, localVersion);
+            if (!patchingClient.CheckForPatches())
             {
                 return false;
             }
@@ -147,14 +147,14 @@ namespace MelmeVel.Handlers.Tera
             return true;
         }
 
-        private async Task RunPatcherInternal(쏠 patchingClient, string localVersionFile)
+        private async Task RunPatcherInternal(PatchingClient patchingClient, string localVersionFile)
         {
             Globals.CzBridge.Register((AppProcess)patchingClient);
-            await patchingClient.쎚();
-            File.WriteAllText(localVersionFile, patchingClient.쏓().ToString());
+            await patchingClient.Patch();
+            File.WriteAllText(localVersionFile, patchingClient.GetVersion().ToString());
         }
 
-        public override async Task<SignInResponse> 쏻(string login, string accountName, string password)
+        public override async Task<SignInResponse> SignIn(string login, string accountName, string password)
         {
             SignInResponse signInResponse = await Globals.CheaterZeroMethods.SignIn(login, accountName, password);
             if (signInResponse.Success)

@@ -9,7 +9,7 @@ using MelmeVel.Handlers.Tera.Data;
 
 namespace MelmeVel.Handlers.Tera
 {
-    class SnailPatcherProxy : 쏮
+    class SnailPatcherProxy : MessageWindow
     {
         private readonly Game m_game;
 
@@ -21,17 +21,17 @@ namespace MelmeVel.Handlers.Tera
             m_patcher = patcher;
         }
 
-        private bool Send(IntPtr hwnd, 쏒 message, byte[] value)
+        private bool Send(IntPtr hwnd, MessageId message, byte[] value)
         {
-            return base.쏻(hwnd, (int)message, value);
+            return base.SendCopyData(hwnd, (int)message, value);
         }
 
-        protected override void 쏻(IntPtr hwnd, NativeMethods.CopyDataStruct s)
+        protected override void OnCopyData(IntPtr hwnd, NativeMethods.CopyDataStruct s)
         {
-            쏒 wParam = (쏒)s.dwData.ToInt32();
+            MessageId wParam = (MessageId)s.dwData.ToInt32();
             switch (wParam)
             {
-                case 쏒.쏻:
+                case MessageId.AccountNameRequest:
                     {
                         if (!m_patcher.IsSignedIn)
                         {
@@ -39,10 +39,10 @@ namespace MelmeVel.Handlers.Tera
                         }
                         string accountName = m_patcher.AccountName;
                         byte[] bytes = Encoding.Unicode.GetBytes(accountName);
-                        Send(hwnd, 쏒.쏩, bytes);
+                        Send(hwnd, MessageId.AccountName, bytes);
                         break;
                     }
-                case 쏒.쎒:
+                case MessageId.TicketRequest:
                     {
                         if (!m_patcher.IsSignedIn)
                         {
@@ -50,10 +50,10 @@ namespace MelmeVel.Handlers.Tera
                         }
                         string ticket = m_patcher.Ticket;
                         byte[] bytes2 = Encoding.ASCII.GetBytes(ticket);
-                        Send(hwnd, 쏒.쏿, bytes2);
+                        Send(hwnd, MessageId.Ticket, bytes2);
                         break;
                     }
-                case 쏒.쎰:
+                case MessageId.ServerListRequest:
                     {
                         if (!m_patcher.IsSignedIn)
                         {
@@ -66,7 +66,7 @@ namespace MelmeVel.Handlers.Tera
                         }
                         ServerListResponse serverList = m_patcher.GetServerList(value, m_patcher.AccountName, m_patcher.Password);
                         byte[] serverListBytes = GetServerListBytes(serverList);
-                        Send(hwnd, 쏒.쎴, serverListBytes);
+                        Send(hwnd, MessageId.ServerList, serverListBytes);
                         break;
                     }
                 default:
@@ -239,20 +239,20 @@ namespace MelmeVel.Handlers.Tera
         [DllImport("user32.dll", EntryPoint = "SetTimer")]
         public static extern UIntPtr SetTimer(IntPtr p0, UIntPtr p1, uint p2, IntPtr p3);
 
-        public static IList<쎺> FindWindows(string windowName)
+        public static IList<WindowInfo> FindWindows(string windowName)
         {
-            List<쎺> list = new List<쎺>();
+            List<WindowInfo> list = new List<WindowInfo>();
             IntPtr handle = IntPtr.Zero;
             do
             {
                 if ((handle = FindWindowEx(IntPtr.Zero, handle, null, windowName)) != IntPtr.Zero)
                 {
-                    쎺 item = new 쎺();
-                    item.쏻(handle);
-                    item.쏩(windowName);
+                    WindowInfo item = new WindowInfo();
+                    item.SetHandle(handle);
+                    item.SetWindowName(windowName);
                     StringBuilder stringBuilder = new StringBuilder(255);
                     GetClassName(handle, stringBuilder, stringBuilder.Capacity);
-                    item.쏻(stringBuilder.ToString());
+                    item.SetClassName(stringBuilder.ToString());
                     list.Add(item);
                 }
             } while (handle != IntPtr.Zero);
