@@ -9,7 +9,6 @@ using MelmeVel;
 using MelmeVel.Authentication.Data;
 using MelmeVel.Games;
 using MelmeVel.Handlers.Tera.Data;
-using MelmeVel.Processes;
 using Newtonsoft.Json;
 
 namespace MelmeVel.Handlers.Tera
@@ -86,7 +85,7 @@ namespace MelmeVel.Handlers.Tera
             }
         }
 
-        public override void OnLaunch(Game game, System.Diagnostics.Process process)
+        public override void OnLaunch(Game game, Process process)
         {
             if (!IsSignedIn)
             {
@@ -104,17 +103,14 @@ namespace MelmeVel.Handlers.Tera
                     }
                     catch (Exception exception)
                     {
-                        Trace.TraceError(a.ac.쏩쏲(), new object[]
-                        {
-                            exception
-                        });
+                        Trace.TraceError(a.ac.쏩쏲(), exception);
                     }
                     this.loopbacked = false;
                 });
             }
         }
 
-        public override void OnExit(Game game, System.Diagnostics.Process process)
+        public override void OnExit(Game game, Process process)
         {
         }
 
@@ -149,7 +145,7 @@ namespace MelmeVel.Handlers.Tera
 
         private async Task RunPatcherInternal(PatchingClient patchingClient, string localVersionFile)
         {
-            Globals.CzBridge.Register((AppProcess)patchingClient);
+            Globals.CzBridge.Register(patchingClient);
             await patchingClient.Patch();
             File.WriteAllText(localVersionFile, patchingClient.GetVersion().ToString());
         }
@@ -176,8 +172,7 @@ namespace MelmeVel.Handlers.Tera
 
         public async Task<SignUpResponse> SignUp(string uid, string pwd, string dev, string ticket)
         {
-            SignUpResponse signUpResponse = await Globals.CheaterZeroMethods.SignUp(uid, pwd, dev, ticket);
-            return signUpResponse;
+            return await Globals.CheaterZeroMethods.SignUp(uid, pwd, dev, ticket);
         }
 
         public ServerListResponse GetServerList(string proxyUrl, string accountName, string password)
@@ -189,8 +184,7 @@ namespace MelmeVel.Handlers.Tera
             {
                 string value = JsonConvert.SerializeObject(new SignInRequest(accountName, password));
                 string serverListJson = webClient.UploadString(proxyUrl, value);
-                ServerListResponse serverListResponse = JsonConvert.DeserializeObject<ServerListResponse>(serverListJson);
-                return serverListResponse;
+                return JsonConvert.DeserializeObject<ServerListResponse>(serverListJson);
             }
         }
 
@@ -202,8 +196,7 @@ namespace MelmeVel.Handlers.Tera
             {
                 string value = JsonConvert.SerializeObject(new SignInRequest(accountName, password));
                 string input = await webClient.UploadStringTaskAsync(proxyUrl, value);
-                ServerListResponse output = JsonConvert.DeserializeObject<ServerListResponse>(input);
-                return output;
+                return JsonConvert.DeserializeObject<ServerListResponse>(input);
             }
         }
         #endregion

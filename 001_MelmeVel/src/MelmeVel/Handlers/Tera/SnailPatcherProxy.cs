@@ -28,8 +28,7 @@ namespace MelmeVel.Handlers.Tera
 
         protected override void OnCopyData(IntPtr hwnd, NativeMethods.CopyDataStruct s)
         {
-            MessageId wParam = (MessageId)s.dwData.ToInt32();
-            switch (wParam)
+            switch ((MessageId)s.dwData.ToInt32())
             {
                 case MessageId.AccountNameRequest:
                     {
@@ -37,9 +36,7 @@ namespace MelmeVel.Handlers.Tera
                         {
                             throw new InvalidOperationException(a.ac.쎢());
                         }
-                        string accountName = m_patcher.AccountName;
-                        byte[] bytes = Encoding.Unicode.GetBytes(accountName);
-                        Send(hwnd, MessageId.AccountName, bytes);
+                        Send(hwnd, MessageId.AccountName, Encoding.Unicode.GetBytes(m_patcher.AccountName));
                         break;
                     }
                 case MessageId.TicketRequest:
@@ -48,9 +45,7 @@ namespace MelmeVel.Handlers.Tera
                         {
                             throw new InvalidOperationException(a.ac.쎢());
                         }
-                        string ticket = m_patcher.Ticket;
-                        byte[] bytes2 = Encoding.ASCII.GetBytes(ticket);
-                        Send(hwnd, MessageId.Ticket, bytes2);
+                        Send(hwnd, MessageId.Ticket, Encoding.ASCII.GetBytes(m_patcher.Ticket));
                         break;
                     }
                 case MessageId.ServerListRequest:
@@ -65,8 +60,7 @@ namespace MelmeVel.Handlers.Tera
                             throw new InvalidOperationException(a.ac.쎭());
                         }
                         ServerListResponse serverList = m_patcher.GetServerList(value, m_patcher.AccountName, m_patcher.Password);
-                        byte[] serverListBytes = GetServerListBytes(serverList);
-                        Send(hwnd, MessageId.ServerList, serverListBytes);
+                        Send(hwnd, MessageId.ServerList, GetServerListBytes(serverList));
                         break;
                     }
                 default:
@@ -134,38 +128,38 @@ namespace MelmeVel.Handlers.Tera
                 {
                     foreach (ServerInfo server in m.Servers.OrderByDescending((ServerInfo q) => q.ServerId))
                     {
-                        string text = TransformString(server.Name, 2, 8);
+                        string name = TransformString(server.Name, 2, 8);
                         string title = string.Format(a.ac.쏩쏮(), ToCharCodes(server.Name, 2, 8), server.CharacterCount);
-                        string text2 = TransformString(server.Category, 3, 3);
-                        string s = string.Format(a.ac.쏩쎚(), ToWhichState(server.Open), ToCharCodes(server.Open, 5, 8));
-                        string s2 = string.Format(a.ac.쏩쎚(), ToWhichState(server.Crowdness), ToCharCodes(server.Crowdness, 7, 7));
-                        byte[] bytes = Encoding.Unicode.GetBytes(text);
-                        byte[] bytes2 = Encoding.Unicode.GetBytes(title);
-                        byte[] bytes3 = Encoding.Unicode.GetBytes(text2);
-                        byte[] bytes4 = Encoding.Unicode.GetBytes(s);
-                        byte[] bytes5 = Encoding.Unicode.GetBytes(s2);
-                        int num = 40 + bytes.Length + bytes2.Length + bytes4.Length + bytes5.Length;
+                        string category = TransformString(server.Category, 3, 3);
+                        string open = string.Format(a.ac.쏩쎚(), ToWhichState(server.Open), ToCharCodes(server.Open, 5, 8));
+                        string crowdness = string.Format(a.ac.쏩쎚(), ToWhichState(server.Crowdness), ToCharCodes(server.Crowdness, 7, 7));
+                        byte[] nameBytes = Encoding.Unicode.GetBytes(name);
+                        byte[] titleBytes = Encoding.Unicode.GetBytes(title);
+                        byte[] categoryBytes = Encoding.Unicode.GetBytes(category);
+                        byte[] openBytes = Encoding.Unicode.GetBytes(open);
+                        byte[] crowdnessBytes = Encoding.Unicode.GetBytes(crowdness);
+                        int size = 40 + nameBytes.Length + titleBytes.Length + openBytes.Length + crowdnessBytes.Length;
                         binaryWriter.Write((byte)10);
-                        binaryWriter.Write((byte)num);
+                        binaryWriter.Write((byte)size);
                         binaryWriter.Write((ushort)3331);
                         binaryWriter.Write(server.ServerId);
                         binaryWriter.Write((byte)18);
-                        binaryWriter.Write((byte)bytes.Length);
-                        binaryWriter.Write(bytes);
+                        binaryWriter.Write((byte)nameBytes.Length);
+                        binaryWriter.Write(nameBytes);
                         binaryWriter.Write((byte)26);
-                        binaryWriter.Write((byte)bytes3.Length);
-                        binaryWriter.Write(bytes3);
+                        binaryWriter.Write((byte)categoryBytes.Length);
+                        binaryWriter.Write(categoryBytes);
                         binaryWriter.Write((byte)34);
-                        binaryWriter.Write((byte)bytes2.Length);
-                        binaryWriter.Write(bytes2);
+                        binaryWriter.Write((byte)titleBytes.Length);
+                        binaryWriter.Write(titleBytes);
                         binaryWriter.Write((byte)42);
-                        binaryWriter.Write((byte)bytes4.Length);
+                        binaryWriter.Write((byte)openBytes.Length);
                         binaryWriter.Write((byte)1);
-                        binaryWriter.Write(bytes4);
+                        binaryWriter.Write(openBytes);
                         binaryWriter.Write((byte)50);
-                        binaryWriter.Write((byte)bytes5.Length);
+                        binaryWriter.Write((byte)crowdnessBytes.Length);
                         binaryWriter.Write((byte)1);
-                        binaryWriter.Write(bytes5);
+                        binaryWriter.Write(crowdnessBytes);
                         binaryWriter.Write((byte)61);
                         binaryWriter.Write(server.GetIntIpAddress());
                         binaryWriter.Write((byte)69);
@@ -179,8 +173,7 @@ namespace MelmeVel.Handlers.Tera
                     binaryWriter.Write((byte)29);
                     binaryWriter.Write(0u);
                 }
-                byte[] result = memoryStream.ToArray();
-                return result;
+                return memoryStream.ToArray();
             }
         }
     }
