@@ -535,7 +535,7 @@ namespace Patcher
         {
             if (InvokeRequired)
             {
-                ControlExtensions.Invoke(this, new Action(() => { SetProgress(value); }));
+                ControlExtensions.Invoke(this, () => { SetProgress(value); });
                 return;
             }
 
@@ -563,7 +563,7 @@ namespace Patcher
             // Called from non-UI thread
             if (InvokeRequired)
             {
-                ControlExtensions.Invoke(this, new Action(() => { SetStatus(format, args); }));
+                ControlExtensions.Invoke(this, () => { SetStatus(format, args); });
                 return;
             }
 
@@ -580,7 +580,7 @@ namespace Patcher
             // Called from non-UI thread
             if (InvokeRequired)
             {
-                ControlExtensions.Invoke(this, new Action(() => { SetDownloadStatus(format, args); }));
+                ControlExtensions.Invoke(this, () => { SetDownloadStatus(format, args); });
                 return;
             }
 
@@ -597,7 +597,7 @@ namespace Patcher
             // Called from non-UI thread
             if (InvokeRequired)
             {
-                ControlExtensions.Invoke(this, new Action(() => { ShowButtons(patch, start); }));
+                ControlExtensions.Invoke(this, () => { ShowButtons(patch, start); });
                 return;
             }
 
@@ -610,7 +610,7 @@ namespace Patcher
             // Called from non-UI thread
             if (InvokeRequired)
             {
-                ControlExtensions.Invoke(this, new Action(() => { EnableButtons(patch, start); }));
+                ControlExtensions.Invoke(this, () => { EnableButtons(patch, start); });
                 return;
             }
 
