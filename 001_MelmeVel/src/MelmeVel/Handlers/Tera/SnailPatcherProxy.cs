@@ -185,52 +185,52 @@ namespace MelmeVel.Handlers.Tera
         public const int CUSTOM_MESSAGE = 1410;
 
         [DllImport("user32.dll", EntryPoint = "RegisterClassW", SetLastError = true)]
-        public static extern ushort RegisterClass([In] ref WndClass p0);
+        public static extern ushort RegisterClass([In] ref WndClass lpWndClass);
 
         [DllImport("user32.dll", EntryPoint = "CreateWindowExW", SetLastError = true)]
-        public static extern IntPtr CreateWindowEx(uint p0, [MarshalAs(UnmanagedType.LPWStr)] string p1, [MarshalAs(UnmanagedType.LPWStr)] string p2, uint p3, int p4, int p5, int p6, int p7, IntPtr p8, IntPtr p9, IntPtr p10, IntPtr p11);
+        public static extern IntPtr CreateWindowEx(uint dwExStyle, [MarshalAs(UnmanagedType.LPWStr)] string lpClassName, [MarshalAs(UnmanagedType.LPWStr)] string lpWindowName, uint dwStyle, int x, int y, int nWidth, int nHeight, IntPtr hWndParent, IntPtr hMenu, IntPtr hInstance, IntPtr lpParam);
 
         [DllImport("user32.dll", EntryPoint = "DefWindowProcW", SetLastError = true)]
-        public static extern IntPtr DefWindowProc(IntPtr p0, uint p1, IntPtr p2, IntPtr p3);
+        public static extern IntPtr DefWindowProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
 
         [DllImport("user32.dll", EntryPoint = "DestroyWindow", SetLastError = true)]
-        public static extern bool DestroyWindow(IntPtr p0);
+        public static extern bool DestroyWindow(IntPtr hWnd);
 
         [DllImport("user32.dll", EntryPoint = "FindWindow")]
-        public static extern IntPtr FindWindow(string p0, string p1);
+        public static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
 
         [DllImport("user32.dll", EntryPoint = "FindWindowEx")]
-        public static extern IntPtr FindWindowEx(IntPtr p0, IntPtr p1, string p2, string p3);
+        public static extern IntPtr FindWindowEx(IntPtr hWndParent, IntPtr hWndChildAfter, string lpszClass, string lpszWindow);
 
         [DllImport("user32.dll", EntryPoint = "IsWindow")]
-        public static extern bool IsWindow(IntPtr p0);
+        public static extern bool IsWindow(IntPtr hWnd);
 
         [DllImport("user32.dll", EntryPoint = "GetClassName")]
-        public static extern int GetClassName(IntPtr p0, StringBuilder p1, int p2);
+        public static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
 
         [DllImport("user32.dll", EntryPoint = "GetWindowText", CharSet = CharSet.Auto, SetLastError = true)]
-        public static extern int GetWindowText(IntPtr p0, StringBuilder p1, int p2);
+        public static extern int GetWindowText(IntPtr hWnd, StringBuilder lpString, int nMaxCount);
 
         [DllImport("user32.dll", EntryPoint = "GetWindowTextLength", CharSet = CharSet.Auto, SetLastError = true)]
-        public static extern int GetWindowTextLength(IntPtr p0);
+        public static extern int GetWindowTextLength(IntPtr hWnd);
 
         [DllImport("user32.dll", EntryPoint = "SendMessage")]
-        public static extern int SendMessage(IntPtr p0, uint p1, IntPtr p2, IntPtr p3);
+        public static extern int SendMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
 
         [DllImport("user32.dll", EntryPoint = "GetMessage")]
-        public static extern int GetMessage(ref Msg p0, IntPtr p1, uint p2, uint p3);
+        public static extern int GetMessage(ref Msg lpMsg, IntPtr hWnd, uint wMsgFilterMin, uint wMsgFilterMax);
 
         [DllImport("user32.dll", EntryPoint = "TranslateMessage")]
-        public static extern bool TranslateMessage([In] ref Msg p0);
+        public static extern bool TranslateMessage([In] ref Msg lpMsg);
 
         [DllImport("user32.dll", EntryPoint = "DispatchMessage")]
-        public static extern uint DispatchMessage([In] ref Msg p0);
+        public static extern uint DispatchMessage([In] ref Msg lpMsg);
 
         [DllImport("user32.dll", EntryPoint = "ReplyMessage")]
-        public static extern bool ReplyMessage(uint p0);
+        public static extern bool ReplyMessage(uint lResult);
 
         [DllImport("user32.dll", EntryPoint = "SetTimer")]
-        public static extern UIntPtr SetTimer(IntPtr p0, UIntPtr p1, uint p2, IntPtr p3);
+        public static extern UIntPtr SetTimer(IntPtr hWnd, UIntPtr nIDEvent, uint uElapse, IntPtr lpTimerFunc);
 
         public static IList<WindowInfo> FindWindows(string windowName)
         {
@@ -267,7 +267,7 @@ namespace MelmeVel.Handlers.Tera
             public Point pt;
         }
 
-        public delegate IntPtr WndProc(IntPtr p0, uint p1, IntPtr p2, IntPtr p3);
+        public delegate IntPtr WndProc(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
 
         public struct CopyDataStruct
         {
